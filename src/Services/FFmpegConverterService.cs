@@ -132,8 +132,6 @@ namespace PSTCompress.Services
                     for (int i = lastReportedProgress; i <= target; i++)
                     {
                         progress?.Report(i);
-                        // Cancelling the token throws from inside this async void handler rather
-                        // than to the caller of ConvertAsync.
                         await Task.Delay(2, cancellationToken);
                     }
 
@@ -141,6 +139,9 @@ namespace PSTCompress.Services
                     // percentage.
                     lastReportedProgress = Math.Max(lastReportedProgress, target);
                 }
+                // A Stop during the delay only ends the animation: an exception leaving this async
+                // void handler would end the program, and conversion.Start reports the cancellation.
+                catch (OperationCanceledException) { }
                 finally
                 {
                     isAnimating = false;
