@@ -82,6 +82,10 @@ namespace PSTCompress.Models
         /// Absolute file system path of the file this node represents.
         /// </summary>
         public string? FilePath { get; set; }
+        /// <summary>
+        /// The PST folder this node stands for; null for file nodes.
+        /// </summary>
+        public FolderInfo FolderInfo { get; set; }
 
         // Recursive item count of a folder and its subfolders
         private int GetFolderTotalItemCount(FolderInfo folder)

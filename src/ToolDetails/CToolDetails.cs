@@ -19,6 +19,8 @@ namespace PSTCompress.ToolDetails
         public static string ToolName = "DalvoTix";
         public static int ModuleId = 53;
         public static string ModuleName = "DalvoTix";
+        public static string ToolVersion = "1.0.0";
+        public static string CustomerEmail = "support@solrevo.example";
 
         public static string Copyright = "Copyright © 2026 Solrevo Private Limited.";
         public static string HomeLink = "https://solrevo.example";

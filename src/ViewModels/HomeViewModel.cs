@@ -104,8 +104,8 @@ namespace PSTCompress.ViewModels
                                             .ToString("dd-MM-yyyy hh:mm:ss tt"),
                                     IsSelected = true,
                                     Kind = (ext == ".pst")
-                                ? FileKind.PST
-                                : FileKind.MediaFile
+                                ? FileKind.Pst
+                                : FileKind.Video
                                 };
 
                                 // ✅ ONLY PST VALIDATION
@@ -234,8 +234,8 @@ namespace PSTCompress.ViewModels
                                             .ToString("dd-MM-yyyy hh:mm:ss tt"),
                                     IsSelected = true,
                                     Kind = (ext == ".pst")
-                                ? FileKind.PST
-                                : FileKind.MediaFile
+                                ? FileKind.Pst
+                                : FileKind.Video
                                 };
 
                                 if (ext == ".pst")

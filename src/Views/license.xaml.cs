@@ -15,10 +15,6 @@ namespace PSTCompress.Views
        /// One controller per window, built with the tool id and name that identify this product.
        /// </summary>
        LicenseController _controller = new LicenseController(CToolDetails.ToolId, CToolDetails.ToolName);
-        public license()
-        {
-            InitializeComponent();
-        }
 
       
         private void Button_Click(object sender, RoutedEventArgs e)
