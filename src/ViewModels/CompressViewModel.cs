@@ -1221,10 +1221,10 @@ namespace PSTCompress.ViewModels
                     bool found = extensions.Contains(extension);
 
                     if (_isIncludeFileTypeChecked)
-                        typeMatch = !found;
+                        typeMatch = found;
 
                     if (_isExcludeFileTypeChecked)
-                        typeMatch = found;
+                        typeMatch = !found;
                 }
 
                 if (sizeMatch && typeMatch)

@@ -282,8 +282,8 @@ namespace PSTCompress.ViewModels
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "untrunc"),  // untrunc exe in untrunc/
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg")); // ffprobe in ffmpeg/
 
-        private readonly AvccToAnnexBRecoveryService _avccRecovery
-            = new AvccToAnnexBRecoveryService(
+        private readonly RawNalRecoveryService _avccRecovery
+            = new RawNalRecoveryService(
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg"));
 
         private  readonly HashSet<string> UnwantedFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -344,33 +344,15 @@ namespace PSTCompress.ViewModels
                     }
 
                     // Continue with compress flow for selected PST files only
-                    MainViewModel.Instance.CurrentView = new CompressViewModel(
+                    MainViewModel.Instance.SummaryPage = new SummaryViewModel(
      pstFiles, Nodes, this._destinationPath,
      IsRemoveAttachments,
      IsRemoveAndSaveAttachments,
      IsCompressAttachments,
      IsRemoveAndCompressAttachments,
      EmptyDeletedItemsFolder,
-     EmptyJunkItemsFolder,
-     isSplit: true,
-     isEmptyFolderRemove: true,
-     isDuplicateFileRemove: true,
-     IsRemoveCalendar: true,
-     isAlertConfirm: true,
-     new List<SummaryViewModel.DateRangeModel>(),
-     isNextButtonEnable: false,
-     isOutlookSame: true,
-     isSingleRule: false,
-     spinnerText: 1,
-     dropdownSelected: "MB",
-     isSplitUptoMbRule: false,
-     isSplitOutlookData: true,
-     IsDestinationFolderCreation: false,
-     customDestinationFolder: "",
-     isCloneContactByStatus: false,
-     isFilterContactOnEmail: false,
-     QuickSelectAllList: new Dictionary<string, List<string>>()
-     );
+     EmptyJunkItemsFolder);
+                    MainViewModel.Instance.CurrentView = MainViewModel.Instance.SummaryPage;
 
 
                     if (string.IsNullOrWhiteSpace(DestinationPath))
@@ -555,12 +537,55 @@ namespace PSTCompress.ViewModels
                 }
 
                 Nodes.Add(rootNode);
+
+                // Each PST gets a node of its own, with its folders below it for the compress page.
+                foreach (var pst in _selectedFiles.Where(f => f.Kind == FileKind.Pst && File.Exists(f.Path)))
+                {
+                    try
+                    {
+                        using (var storage = PersonalStorage.FromFile(pst.Path))
+                        {
+                            var pstNode = new SourceNode()
+                            {
+                                Name = pst.FileName,
+                                Path = pst.Path,
+                                ItemCount = GetFolderTotalItemCount(storage.RootFolder),
+                                IconPath = GetFolderIconPath(null)
+                            };
+                            AddPstFolderNodes(pstNode, storage.RootFolder, pst.Path);
+                            Nodes.Add(pstNode);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        CLogger.GetObject().WriteLog($"{pst.FileName}: unable to read folders: {ex.Message}");
+                    }
+                }
                 AnalyzeAllNodesInBackgroundAsync();
             }
             catch (Exception ex)
             {
                 CLogger logger = CLogger.GetObject();
                 logger.WriteLog(ex.Message);
+            }
+        }
+        private void AddPstFolderNodes(SourceNode parent, FolderInfo folder, string folderPath)
+        {
+            foreach (var subFolder in GetSafeSubFolders(folder))
+            {
+                if (IsUnwantedFolder(subFolder.DisplayName))
+                    continue;
+
+                var node = new SourceNode()
+                {
+                    Name = subFolder.DisplayName,
+                    FolderInfo = subFolder,
+                    FolderPath = folderPath + "\\" + subFolder.DisplayName,
+                    ItemCount = subFolder.ContentCount,
+                    IconPath = GetFolderIconPath(subFolder.DisplayName)
+                };
+                AddPstFolderNodes(node, subFolder, node.FolderPath);
+                parent.Children.Add(node);
             }
         }
         private string GetFolderIconPath(string folderName)
