@@ -101,6 +101,10 @@ namespace PSTCompress.Services
 
             int lastReportedProgress = 0;
             bool isAnimating = false;
+            // Set under the lock once conversion.Start has returned, so no animation step can
+            // report after the final 100.
+            bool conversionEnded = false;
+            var progressLock = new object();
 
             // Progress events can arrive while an earlier handler is still awaiting its delays;
             // the flag makes those later events skip instead of interleaving reports.
@@ -131,7 +135,12 @@ namespace PSTCompress.Services
                     // Animate up one percentage point at a time for a smooth bar
                     for (int i = lastReportedProgress; i <= target; i++)
                     {
-                        progress?.Report(i);
+                        lock (progressLock)
+                        {
+                            if (conversionEnded)
+                                return;
+                            progress?.Report(i);
+                        }
                         await Task.Delay(2, cancellationToken);
                     }
 
@@ -157,14 +166,16 @@ namespace PSTCompress.Services
             // name must not contain a double quote.
             conversion.AddParameter($"-i \"{inputFile}\"");
 
+            conversion.AddParameter($"{codec}");
+
             if (demoMode)
             {
-                // Placed after -i, this limits the output to 15 seconds; the progress mapping
-                // above relies on the same window.
+                // Placed after the codec parameters, this limits the output to 15 seconds even
+                // where they carry their own -t (m4r), since ffmpeg takes the last one; the
+                // progress mapping above relies on the same window.
                 conversion.AddParameter("-t 15");
             }
 
-            conversion.AddParameter($"{codec}");
             conversion.AddParameter($"\"{outputFile}\"");
             // Existing output files are replaced without asking.
             conversion.SetOverwriteOutput(true);
@@ -184,6 +195,13 @@ namespace PSTCompress.Services
                 // sees the exception.
                 MessageBox.Show(ex.ToString(), "FFmpeg Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 throw;
+            }
+            finally
+            {
+                lock (progressLock)
+                {
+                    conversionEnded = true;
+                }
             }
 
             // A run can finish without throwing yet leave no file; reporting 100 only after this

@@ -61,8 +61,9 @@ namespace PSTCompress.Services
 
             try
             {
-                 // The result is used only as a gate and in the log. Extraction below still reads
-                 // the whole input file through ffmpeg.
+                 // Without a reference the result is used only as a gate and in the log, and the
+                 // extraction below reads the whole input file through ffmpeg; with one, the mdat
+                 // is walked from this offset.
                  long mdatStart = FindMdatPayloadStart(inputFile);
                 if (mdatStart < 0)
                 {

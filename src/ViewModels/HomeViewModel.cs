@@ -20,8 +20,9 @@ namespace PSTCompress.ViewModels
     public class HomeViewModel : ViewModelBase
     {
         /// <summary>
-        /// Only the folder scan filters by this list; the file dialog has its own filter and an All
-        /// Files option, so other extensions can still arrive that way.
+        /// Video, audio and PST extensions. Only the folder scan filters by this list; the file
+        /// dialog has its own filter and an All Files option, so other extensions can still arrive
+        /// that way.
         /// </summary>
         private static readonly string[] SupportedExtensions =
         {
@@ -30,7 +31,7 @@ namespace PSTCompress.ViewModels
             ".vob", ".ogv", ".m2v", ".m1v", ".dv", ".drc",
             ".f4v", ".m4v", ".wtv", ".3gp", ".3g2", ".asf", ".swf", ".mp3", ".wav",
             ".flac", ".aac", ".m4a", ".m4b", ".m4r", ".mka", ".aiff", ".aif", ".mp2",
-            ".ac3", ".ogg", ".wma", ".opus", ".amr", ".dts"
+            ".ac3", ".ogg", ".wma", ".opus", ".amr", ".dts", ".pst"
         };
         /// <summary>
         /// Raised from the CollectionChanged handler in the constructor, since this has no setter
@@ -68,7 +69,7 @@ namespace PSTCompress.ViewModels
                     {
                         Title = "Select Files",
                         Filter =
-                        "Supported Files|*.mp4;*.mkv;*.avi;*.swf;*.mov;*.wmv;*.flv;*.webm;*.mpeg;*.mpg;*.ts;*.tp;*.m2ts;*.m2t;*.mts;*.vob;*.ogv;*.m2v;*.m1v;*.dv;*.drc;*.f4v;*.m4v;*.wtv;*.3gp;*.3g2;*.asf;" +
+                        "Supported Files|*.mp4;*.mkv;*.avi;*.swf;*.mov;*.wmv;*.flv;*.webm;*.mpeg;*.mpg;*.ts;*.tp;*.m2ts;*.m2t;*.mts;*.vob;*.ogv;*.m2v;*.m1v;*.dv;*.drc;*.f4v;*.m4v;*.wtv;*.3gp;*.3g2;*.asf;*.pst" +
                         "|All Files (*.*)|*.*",
 
                         Multiselect = true,

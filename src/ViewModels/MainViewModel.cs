@@ -24,8 +24,13 @@ namespace PSTCompress.ViewModels
             set
             {
                 // The previous view is pushed only when it differs, so setting the same view twice
-                // adds no history entry.
-                if (_currentView != null && _currentView != value)
+                // adds no history entry; a view at the top of the history is a step back, so it is
+                // popped instead.
+                if (_history.Count > 0 && _history.Peek() == value)
+                {
+                    _history.Pop();
+                }
+                else if (_currentView != null && _currentView != value)
                 {
                     _history.Push(_currentView);
                 }

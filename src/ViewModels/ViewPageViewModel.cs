@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -164,10 +165,15 @@ namespace PSTCompress.ViewModels
                 {
                     if (value)
                     {
-                        // Device mode leaves SelectedFormat as is; the format comes from the
-                        // device preset when SelectedDevice changes.
+                        // Device mode applies the shown device's preset, format before
+                        // resolution as in SelectedDevice; a later device change applies its own.
                         IsVideoSelected = false;
                         IsAudioSelected = false;
+                        if (DevicePresets.TryGetValue(SelectedDevice, out var preset))
+                        {
+                            SelectedFormat = preset.Format;
+                            SelectedResolution = preset.Resolution;
+                        }
                         OnPropertyChanged(nameof(ShowOutputFormats));
                         OnPropertyChanged(nameof(ShowResolutionSettings));
                         OnPropertyChanged(nameof(ShowDvStandardSettings));
@@ -1278,7 +1284,7 @@ namespace PSTCompress.ViewModels
 
                 if (hasFormat &&
                     format.TryGetProperty("duration", out JsonElement durationProp) &&
-                    double.TryParse(durationProp.GetString(), out seconds))
+                    double.TryParse(durationProp.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out seconds))
                 {
                     // The "hh" format shows only the hours part of a TimeSpan, so 90000 seconds
                     // (25 h) displays as "01:00:00".
@@ -1411,7 +1417,7 @@ namespace PSTCompress.ViewModels
                 double probedDuration = 0;
 
                 if (hasFormat && format.TryGetProperty("duration", out JsonElement durProp) &&
-                    double.TryParse(durProp.GetString(), out var d))
+                    double.TryParse(durProp.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d))
                 {
                     probedDuration = d;
                 }

@@ -13,6 +13,7 @@ namespace PSTCompress.Views
             InitializeComponent();
             Title = CToolDetails.ToolTile;
             ToolName.Text = CToolDetails.ToolName + " " + "v" + CToolDetails.ToolVersion;
+            Copyright.Text = CToolDetails.Copyright;
             // Throws UriFormatException if HomeLink is not an absolute URI, which stops the window
             // opening.
             Uri uri = new Uri(CToolDetails.HomeLink.ToString());

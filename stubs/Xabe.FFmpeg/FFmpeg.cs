@@ -1,8 +1,5 @@
 // Stand-in for Xabe.FFmpeg (its licence rules it out here): a small working replacement that runs
 // ffmpeg and hands probing on to FFMpegCore. This file holds the entry point and the probe results.
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text;
 using FFMpegCore;
 
 namespace Xabe.FFmpeg
@@ -12,20 +9,14 @@ namespace Xabe.FFmpeg
     /// </summary>
     public static class FFmpeg
     {
-        private static readonly object Sync = new object();
         private static string _executablesPath = string.Empty;
-        private static string _probeFolder;
 
         /// <summary>
-        /// Sets the folder holding ffmpeg(.exe) and ffprobe(.exe) for every later call.
+        /// Sets the folder holding ffmpeg.exe and ffprobe.exe for every later call.
         /// </summary>
         public static void SetExecutablesPath(string directoryWithFFmpegAndFFprobe)
         {
-            lock (Sync)
-            {
-                _executablesPath = directoryWithFFmpegAndFFprobe ?? string.Empty;
-                _probeFolder = null;
-            }
+            _executablesPath = directoryWithFFmpegAndFFprobe ?? string.Empty;
         }
 
         /// <summary>
@@ -33,87 +24,19 @@ namespace Xabe.FFmpeg
         /// </summary>
         public static async Task<IMediaInfo> GetMediaInfo(string fileName)
         {
-            var options = new FFOptions { BinaryFolder = GetProbeFolder() };
+            var options = new FFOptions { BinaryFolder = _executablesPath };
             IMediaAnalysis analysis = await FFProbe.AnalyseAsync(fileName, options);
             return new MediaInfo(analysis);
         }
 
         public static class Conversions
         {
+            /// <summary>
+            /// A conversion that runs ffmpeg.exe from the folder given to SetExecutablesPath.
+            /// </summary>
             public static IConversion New()
             {
-                return new Conversion(GetExecutablePath("ffmpeg"));
-            }
-        }
-
-        /// <summary>
-        /// Full path of ffmpeg.exe / ffmpeg in the folder, or the bare name so PATH is searched.
-        /// </summary>
-        internal static string GetExecutablePath(string name)
-        {
-            string folder;
-            lock (Sync)
-            {
-                folder = _executablesPath;
-            }
-
-            if (folder.Length > 0)
-            {
-                foreach (string candidate in new[] { name + ".exe", name })
-                {
-                    string path = Path.Combine(folder, candidate);
-                    if (File.Exists(path))
-                    {
-                        return Path.GetFullPath(path);
-                    }
-                }
-            }
-            return name;
-        }
-
-        /// <summary>
-        /// FFMpegCore looks for a plain "ffprobe" everywhere but Windows and has no option for the
-        /// file name, so when the folder only has ffprobe.exe a temp folder with an "ffprobe" link
-        /// to it is handed over instead.
-        /// </summary>
-        private static string GetProbeFolder()
-        {
-            lock (Sync)
-            {
-                if (_probeFolder != null)
-                {
-                    return _probeFolder;
-                }
-
-                _probeFolder = _executablesPath;
-                string exe = Path.Combine(_executablesPath, "ffprobe.exe");
-                if (_executablesPath.Length > 0
-                    && !RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                    && !File.Exists(Path.Combine(_executablesPath, "ffprobe"))
-                    && File.Exists(exe))
-                {
-                    try
-                    {
-                        exe = Path.GetFullPath(exe);
-                        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(exe)));
-                        string shim = Path.Combine(Path.GetTempPath(), "xabe-ffprobe-" + hash.Substring(0, 12));
-                        string link = Path.Combine(shim, "ffprobe");
-                        Directory.CreateDirectory(shim);
-                        if (!File.Exists(link))
-                        {
-                            File.CreateSymbolicLink(link, exe);
-                        }
-                        _probeFolder = shim;
-                    }
-                    catch (IOException)
-                    {
-                        // Without the link FFMpegCore falls back to ffprobe on the PATH.
-                    }
-                    catch (UnauthorizedAccessException)
-                    {
-                    }
-                }
-                return _probeFolder;
+                return new Conversion(Path.Combine(_executablesPath, "ffmpeg.exe"));
             }
         }
     }

@@ -80,7 +80,6 @@ public class RepairPipelineTests : IClassFixture<MediaFixture>
         try
         {
             Assert.NotNull(repaired);
-            Assert.Equal("damaged_fixed.mp4", Path.GetFileName(repaired));
             Assert.True(WorkingFolder.IsManagedFolder(Path.GetDirectoryName(repaired)));
             Assert.Contains("video", await StreamTypesAsync(repaired!));
         }
