@@ -144,16 +144,20 @@ namespace PSTCompress.ViewModels
             {
                 if (SetProperty(ref _selectedDevice, value))
                 {
-                    // The format must be set before the resolution, because the SelectedFormat
-                    // setter resets SelectedResolution to "Original". Reversing the two lines
-                    // would lose the preset resolution. A device not in DevicePresets keeps the
-                    // current settings.
-                    if (DevicePresets.TryGetValue(value, out var preset))
-                    {
-                        SelectedFormat = preset.Format;
-                        SelectedResolution = preset.Resolution;
-                    }
+                    ApplyDevicePreset(value);
                 }
+            }
+        }
+        private void ApplyDevicePreset(string device)
+        {
+            // The format must be set before the resolution, because the SelectedFormat
+            // setter resets SelectedResolution to "Original". Reversing the two lines
+            // would lose the preset resolution. A device not in DevicePresets keeps the
+            // current settings.
+            if (DevicePresets.TryGetValue(device, out var preset))
+            {
+                SelectedFormat = preset.Format;
+                SelectedResolution = preset.Resolution;
             }
         }
         public bool IsDeviceSelected
@@ -165,15 +169,11 @@ namespace PSTCompress.ViewModels
                 {
                     if (value)
                     {
-                        // Device mode applies the shown device's preset, format before
-                        // resolution as in SelectedDevice; a later device change applies its own.
+                        // Device mode applies the shown device's preset; a later device change
+                        // applies its own.
                         IsVideoSelected = false;
                         IsAudioSelected = false;
-                        if (DevicePresets.TryGetValue(SelectedDevice, out var preset))
-                        {
-                            SelectedFormat = preset.Format;
-                            SelectedResolution = preset.Resolution;
-                        }
+                        ApplyDevicePreset(SelectedDevice);
                         OnPropertyChanged(nameof(ShowOutputFormats));
                         OnPropertyChanged(nameof(ShowResolutionSettings));
                         OnPropertyChanged(nameof(ShowDvStandardSettings));
