@@ -40,6 +40,8 @@ public sealed class FFprobeService
         try
         {
             FFprobeResult result = await AnalyzeWithDiagnosticsAsync(file, cancellationToken).ConfigureAwait(false);
+            // A result probed for a cancellable call is not cached, so it is released here.
+            using FFprobeResult? uncached = cancellationToken.CanBeCanceled ? result : null;
 
             // Returns null when the format object or its duration is missing, or the duration does
             // not parse as a number.
@@ -78,8 +80,9 @@ public sealed class FFprobeService
         CancellationToken cancellationToken = default)
     {
         FFprobeResult result = await AnalyzeWithDiagnosticsAsync(file, cancellationToken).ConfigureAwait(false);
+        using FFprobeResult? uncached = cancellationToken.CanBeCanceled ? result : null;
         // Returns a separate document so the caller can dispose it without disposing the cached
-        // copy.
+        // copy, or the uncached result once copied.
         return JsonDocument.Parse(result.Json.RootElement.GetRawText());
     }
 

@@ -68,9 +68,9 @@ namespace PSTCompress.Services
             Xabe.FFmpeg.IMediaInfo mediaInfo = await FFmpeg.GetMediaInfo(inputFile);
             string outputDirectory = Path.GetDirectoryName(outputFile);
 
-            // Path.GetDirectoryName returns null or empty for a bare file name, and
-            // Directory.Exists is false for that, so CreateDirectory receives it too.
-            if (!Directory.Exists(outputDirectory))
+            // Path.GetDirectoryName returns empty for a bare file name, which is written to the
+            // current folder.
+            if (!string.IsNullOrEmpty(outputDirectory) && !Directory.Exists(outputDirectory))
                 Directory.CreateDirectory(outputDirectory);
 
             // The comparisons below are case-sensitive, so "MP3" is not treated as audio here,

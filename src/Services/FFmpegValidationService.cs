@@ -120,12 +120,9 @@ public class FFmpegValidationService
         }
         catch (OperationCanceledException)
         {
+            // Any other failure reaches the caller too, which marks that file Major Corrupt; zero
+            // errors would look the same as a clean file.
             throw;
-        }
-        catch
-        {
-            // Any other failure is reported as zero errors, which looks the same as a clean file.
-            return new FFmpegDecodeResult { ErrorCount = 0, Errors = "" };
         }
     }
 }

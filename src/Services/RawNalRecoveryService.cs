@@ -126,6 +126,10 @@ namespace PSTCompress.Services
                         finalOutput = muxedOutput;
                         PSTCompress.loggers.CLogger.GetObject().WriteLog("Successfully muxed audio and video together.", 99);
                     }
+                    else
+                    {
+                        TryDelete(muxedOutput);
+                    }
                     
                     TryDelete(recoveredAudioPath);
                 }
@@ -239,6 +243,7 @@ namespace PSTCompress.Services
                     return info.Length > 0 ? 1 : 0;
                 }
             }
+            catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
                 PSTCompress.loggers.CLogger.GetObject().WriteLog("BSF Extraction Exception: " + ex.Message, 205);
@@ -526,14 +531,22 @@ namespace PSTCompress.Services
                 if (process == null) return null;
                 
                 // Stderr is drained without being awaited, so the pipe keeps emptying while the
-                // wait runs.
+                // wait runs. A cancel kills ffmpeg, and the wait lets it exit before the temp file
+                // is deleted.
                 _ = process.StandardError.ReadToEndAsync();
-                await process.WaitForExitAsync(token);
+                using (token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } }))
+                    await process.WaitForExitAsync();
+                token.ThrowIfCancellationRequested();
                 
                 if (File.Exists(rawAudioPath) && new FileInfo(rawAudioPath).Length > 1024)
                 {
                     return rawAudioPath;
                 }
+            }
+            catch (OperationCanceledException)
+            {
+                TryDelete(rawAudioPath);
+                throw;
             }
             catch { }
 
@@ -563,7 +576,9 @@ namespace PSTCompress.Services
                 if (process == null) return false;
 
                 _ = process.StandardError.ReadToEndAsync();
-                await process.WaitForExitAsync(token);
+                using (token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } }))
+                    await process.WaitForExitAsync();
+                token.ThrowIfCancellationRequested();
                 // The -shortest option trims to the shorter input, so audio longer than the
                 // recovered video is cut off.
                 return File.Exists(outputPath) && new FileInfo(outputPath).Length > 10 * 1024;

@@ -64,9 +64,10 @@ internal static class WorkingFolder
                 + Path.DirectorySeparatorChar;
 
             // The trailing separator added to both sides stops a sibling such as "Work2" from
-            // matching "Work", but it also makes the root itself match, so Delete would accept the
-            // whole root.
-            return candidate.StartsWith(
+            // matching "Work"; the length check keeps the root itself, with every session in it,
+            // out of Delete's reach.
+            return candidate.Length > root.Length &&
+                candidate.StartsWith(
                 root,
                 StringComparison.OrdinalIgnoreCase);
         }

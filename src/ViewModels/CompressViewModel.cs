@@ -316,6 +316,7 @@ namespace PSTCompress.ViewModels
                 if (string.IsNullOrWhiteSpace(DestinationPath))
                 {
                     System.Windows.MessageBox.Show("Please select destination path.", CToolDetails.ToolName, MessageBoxButton.OK, MessageBoxImage.Information);
+                    await Application.Current.Dispatcher.InvokeAsync(() => { Status = "Failed"; IsProcessing = false; IsCompleted = true; });
                     return;
                 }
 
@@ -328,13 +329,14 @@ namespace PSTCompress.ViewModels
                 if (totalItems <= 0)
                 {
                     System.Windows.MessageBox.Show("Please select at least one folder or subfolder.", CToolDetails.ToolName, MessageBoxButton.OK, MessageBoxImage.Information);
+                    await Application.Current.Dispatcher.InvokeAsync(() => { Status = "Failed"; IsProcessing = false; IsCompleted = true; });
                     return;
                 }
 
                 foreach (var pstFile in _selectedFiles.Where(x => x.IsSelected && x.Kind == FileKind.Pst))
                 {
                     _cts.Token.ThrowIfCancellationRequested();
-                    var gridRow = ProcessedFiles.FirstOrDefault(x => x.FileName == pstFile.FileName);
+                    var gridRow = ProcessedFiles.FirstOrDefault(x => x.FileName == pstFile.FileName && x.Status == "Pending");
                     if (gridRow == null) continue;
 
                     await Application.Current.Dispatcher.InvokeAsync(() =>
@@ -475,7 +477,7 @@ namespace PSTCompress.ViewModels
                     IsProcessing = false;
                     IsCompleted = true;
 
-                    foreach (var item in ProcessedFiles)
+                    foreach (var item in ProcessedFiles.Where(x => x.Status != "Completed" && x.Status != "Failed"))
                     {
                         item.Status = "Stopped by User";
                     }
@@ -663,6 +665,11 @@ namespace PSTCompress.ViewModels
             }
             catch (Exception ex)
             {
+                // A folder that cannot be read counts as a failure on the file's row.
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    gridRow.FailCount++;
+                });
                 CLogger.GetObject().WriteLog(ex.Message, 792, "ProcessFolderItems");
             }
         }
@@ -700,15 +707,15 @@ namespace PSTCompress.ViewModels
 
                 if (compress)
                 {
-                    string zipPath = System.IO.Path.Combine(
+                    string zipPath = GetUniqueFilePath(System.IO.Path.Combine(
                         emailFolder,
-                        System.IO.Path.GetFileNameWithoutExtension(safeName) + ".zip");
+                        System.IO.Path.GetFileNameWithoutExtension(safeName) + ".zip"));
 
                     CreateZipFromBytes(zipPath, safeName, bytes);
                 }
                 else
                 {
-                    string outputFilePath = System.IO.Path.Combine(emailFolder, safeName);
+                    string outputFilePath = GetUniqueFilePath(System.IO.Path.Combine(emailFolder, safeName));
                     System.IO.File.WriteAllBytes(outputFilePath, bytes);
                 }
             }
@@ -821,6 +828,19 @@ namespace PSTCompress.ViewModels
             }
 
             return name;
+        }
+        private string GetUniqueFilePath(string path)
+        {
+            // Messages with the same subject share a folder, so a file saved before under the same
+            // name gets a numbered neighbour instead of being replaced.
+            string uniquePath = path;
+            for (int n = 2; System.IO.File.Exists(uniquePath); n++)
+            {
+                uniquePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path),
+                    $"{System.IO.Path.GetFileNameWithoutExtension(path)} ({n}){System.IO.Path.GetExtension(path)}");
+            }
+
+            return uniquePath;
         }
         private bool ShouldEmptyFolder(string relativePath)
         {
@@ -1132,7 +1152,8 @@ namespace PSTCompress.ViewModels
 
             foreach (var marker in markers)
             {
-                int index = body.IndexOf(marker, StringComparison.OrdinalIgnoreCase);
+                // A reply header starts a line, so "reason " or a quoted "From:" mid-line is kept.
+                int index = body.IndexOf("\n" + marker, StringComparison.OrdinalIgnoreCase);
 
                 if (index > 0)
                 {

@@ -198,11 +198,11 @@ namespace PSTCompress.ViewModels
 
                     if (dialog.ShowDialog() == true)
                     {
-                        // Searches every subfolder; an unreadable folder throws here and ends the
-                        // whole scan, caught by the outer handler.
+                        // Searches every subfolder, hidden ones included; an unreadable folder is
+                        // skipped and the scan goes on with the rest.
                         var files =
                             Directory.GetFiles(dialog.FolderName, "*.*",
-                                SearchOption.AllDirectories)
+                                new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                             .Where(f =>
                                 SupportedExtensions.Contains(
                                     Path.GetExtension(f).ToLower()));
@@ -348,11 +348,13 @@ namespace PSTCompress.ViewModels
 
             foreach (var item in selectedFiles)
                 PstFiles.Remove(item);
+            RefreshIsAllSelected();
         }
 
         private void RemoveAll()
         {
             PstFiles.Clear();
+            RefreshIsAllSelected();
         }
 
         /// <summary>

@@ -325,8 +325,7 @@ namespace PSTCompress.ViewModels
             _selectedFiles = selectedFiles;
             _dictForFolderSelection = dictForFolderSelection;
             _destinationPath = destinationPath;
-            var defaultDesktoDestinationPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            DestinationPath = Path.Combine(defaultDesktoDestinationPath);
+            DestinationPath = destinationPath;
 
 
             // back button click 
@@ -349,21 +348,9 @@ namespace PSTCompress.ViewModels
                         return;
                     }
 
-                    // Continue with compress flow for selected PST files only
-                    MainViewModel.Instance.SummaryPage = new SummaryViewModel(
-     pstFiles, Nodes, this._destinationPath,
-     IsRemoveAttachments,
-     IsRemoveAndSaveAttachments,
-     IsCompressAttachments,
-     IsRemoveAndCompressAttachments,
-     EmptyDeletedItemsFolder,
-     EmptyJunkItemsFolder);
-                    MainViewModel.Instance.CurrentView = MainViewModel.Instance.SummaryPage;
-
-
-                    if (string.IsNullOrWhiteSpace(DestinationPath))
+                    if (string.IsNullOrWhiteSpace(DestinationPath) || !System.IO.Directory.Exists(DestinationPath))
                     {
-                        if (!System.IO.Directory.Exists(DestinationPath))
+                        if (!string.IsNullOrWhiteSpace(DestinationPath))
                         {
                            
                             MessageBox.Show( "Destination path is not available. Please connect the drive or select a valid path.",CToolDetails.ToolName,MessageBoxButton.OK,MessageBoxImage.Information);
@@ -375,9 +362,22 @@ namespace PSTCompress.ViewModels
 
                         return;
                     }
+
+                    // Continue with compress flow for selected PST files only
+                    MainViewModel.Instance.SummaryPage = new SummaryViewModel(
+     pstFiles, Nodes, this._destinationPath,
+     IsRemoveAttachments,
+     IsRemoveAndSaveAttachments,
+     IsCompressAttachments,
+     IsRemoveAndCompressAttachments,
+     EmptyDeletedItemsFolder,
+     EmptyJunkItemsFolder);
+                    MainViewModel.Instance.CurrentView = MainViewModel.Instance.SummaryPage;
                 }
-                catch
+                catch (Exception ex)
                 {
+                    CLogger.GetObject().WriteLog(ex.Message);
+                    MessageBox.Show("An unexpected error occurred: " + ex.Message);
                 }
             });
 
@@ -1460,11 +1460,6 @@ namespace PSTCompress.ViewModels
                 else
                 {
                     file.Health = "Healthy";
-                }
-
-                if (file.Health == "Healthy")
-                {
-                    file.Health = "Minor Corrupt";
                 }
             }
             catch (OperationCanceledException)

@@ -17,7 +17,7 @@ public class RepairPipelineTests : IClassFixture<MediaFixture>
     }
 
     [Fact]
-    public async Task Analysis_ProbesDurationAndStreams_AndFindsDecodeErrorsOnlyInDamagedFile()
+    public async Task Analysis_ProbesDurationAndStreams_AndFindsDecodeErrorsOnlyInDamagedFile_OrFails()
     {
         double? duration = await _ffprobe.GetDurationSecondsAsync(_media.Clean);
         Assert.InRange(duration!.Value, MediaFixture.Seconds - 0.1, MediaFixture.Seconds + 0.1);
@@ -26,6 +26,11 @@ public class RepairPipelineTests : IClassFixture<MediaFixture>
         var validator = new FFmpegValidationService(_media.FfmpegFolder);
         Assert.Equal(0, (await validator.ValidateAsync(_media.Clean, duration.Value)).ErrorCount);
         Assert.True((await validator.ValidateAsync(_media.Damaged, duration.Value)).ErrorCount > 0);
+
+        // An ffmpeg that cannot start is a failed check, not a clean file.
+        string broken = Directory.CreateDirectory(Path.Combine(_media.Root, "broken-ffmpeg")).FullName;
+        File.WriteAllText(Path.Combine(broken, "ffmpeg.exe"), "");
+        await Assert.ThrowsAnyAsync<Exception>(() => new FFmpegValidationService(broken).ValidateAsync(_media.Clean));
     }
 
     [Fact]
@@ -98,7 +103,7 @@ public class RepairPipelineTests : IClassFixture<MediaFixture>
     }
 
     [Fact]
-    public async Task AvccRecovery_RebuildsFileWithoutMoovFromReference_AndNeedsOne()
+    public async Task AvccRecovery_RebuildsFileWithoutMoovFromReference_NeedsOne_AndStopsOnCancel()
     {
         var service = new RawNalRecoveryService(_media.FfmpegFolder);
         var progress = new MaxProgress();
@@ -117,6 +122,8 @@ public class RepairPipelineTests : IClassFixture<MediaFixture>
         }
 
         Assert.Null(await service.RecoverAsync(_media.Cut, null, null, null, CancellationToken.None));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => service.RecoverAsync(_media.Cut, null, null, null, new CancellationToken(true)));
     }
 
     private async Task<string[]> StreamTypesAsync(string file)

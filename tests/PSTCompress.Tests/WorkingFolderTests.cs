@@ -6,7 +6,7 @@ namespace PSTCompress.Tests;
 public class WorkingFolderTests
 {
     [Fact]
-    public void IsManagedFolder_TakesSessionFolder_RefusesSiblingOfRoot()
+    public void IsManagedFolder_TakesSessionFolder_RefusesRootAndItsSibling()
     {
         string session = WorkingFolder.Create();
         try
@@ -14,6 +14,7 @@ public class WorkingFolderTests
             string root = Path.GetDirectoryName(session)!;
 
             Assert.True(WorkingFolder.IsManagedFolder(session));
+            Assert.False(WorkingFolder.IsManagedFolder(root));
             Assert.False(WorkingFolder.IsManagedFolder(root + "2"));
             Assert.False(WorkingFolder.IsManagedFolder(Path.Combine(root + "2", Path.GetFileName(session))));
         }
