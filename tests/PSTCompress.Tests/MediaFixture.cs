@@ -80,3 +80,11 @@ public sealed class MaxProgress : IProgress<int>
     public int Max { get; private set; } = -1;
     public void Report(int value) => Max = Math.Max(Max, value);
 }
+
+/// <summary>Cancels its token when the given value is reported, synchronously.</summary>
+public sealed class StopAt(int value) : IProgress<int>
+{
+    private readonly CancellationTokenSource _source = new();
+    public CancellationToken Token => _source.Token;
+    public void Report(int reported) { if (reported == value) _source.Cancel(); }
+}

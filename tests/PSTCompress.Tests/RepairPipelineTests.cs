@@ -124,6 +124,11 @@ public class RepairPipelineTests : IClassFixture<MediaFixture>
         Assert.Null(await service.RecoverAsync(_media.Cut, null, null, null, CancellationToken.None));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(
             () => service.RecoverAsync(_media.Cut, null, null, null, new CancellationToken(true)));
+
+        // A stop reported at 80 lands in the audio step, which ends the recovery too.
+        var stopAt80 = new StopAt(80);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => service.RecoverAsync(_media.Cut, _media.Reference, null, stopAt80, stopAt80.Token));
     }
 
     private async Task<string[]> StreamTypesAsync(string file)
