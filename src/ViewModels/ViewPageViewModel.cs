@@ -325,7 +325,6 @@ namespace PSTCompress.ViewModels
             _selectedFiles = selectedFiles;
             _dictForFolderSelection = dictForFolderSelection;
             _destinationPath = destinationPath;
-            DestinationPath = destinationPath;
 
 
             // back button click 
