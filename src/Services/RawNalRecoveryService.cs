@@ -52,7 +52,7 @@ namespace PSTCompress.Services
         /// </summary>
         public async Task<string?> RecoverAsync(string inputFile, string? referenceFile, double? frameRate, IProgress<int>? progress, CancellationToken cancellationToken)
         {
-            PSTCompress.loggers.CLogger.GetObject().WriteLog("========== STANDALONE RAW NAL RECOVERY STARTED ==========", 31);
+            PSTCompress.loggers.CLogger.GetObject().WriteLog("========== STANDALONE RAW NAL RECOVERY STARTED ==========");
             bool useReference = !string.IsNullOrWhiteSpace(referenceFile) && File.Exists(referenceFile);
 
             string rawAnnexBPath = Path.Combine(Path.GetTempPath(), $"annexb_raw_{Guid.NewGuid():N}.h264");
@@ -67,11 +67,11 @@ namespace PSTCompress.Services
                  long mdatStart = FindMdatPayloadStart(inputFile);
                 if (mdatStart < 0)
                 {
-                    PSTCompress.loggers.CLogger.GetObject().WriteLog("No 'mdat' atom found in broken file. Cannot recover.", 46);
+                    PSTCompress.loggers.CLogger.GetObject().WriteLog("No 'mdat' atom found in broken file. Cannot recover.");
                     return null;
                 }
 
-                PSTCompress.loggers.CLogger.GetObject().WriteLog($"mdat payload starts at byte offset {mdatStart}", 50);
+                PSTCompress.loggers.CLogger.GetObject().WriteLog($"mdat payload starts at byte offset {mdatStart}");
 
                  progress?.Report(5);
                  int extracted = useReference
@@ -79,7 +79,7 @@ namespace PSTCompress.Services
                      : await ConvertAvccToAnnexBAsync(inputFile, rawAnnexBPath, cancellationToken);
                 if (extracted == 0)
                 {
-                    PSTCompress.loggers.CLogger.GetObject().WriteLog("No valid NAL units extracted from mdat payload.", 58);
+                    PSTCompress.loggers.CLogger.GetObject().WriteLog("No valid NAL units extracted from mdat payload.");
                     TryDelete(rawAnnexBPath);
                     return null;
                 }
@@ -88,12 +88,12 @@ namespace PSTCompress.Services
                 // A stream under 1 KB is treated as too little data to decode.
                 if (!rawInfo.Exists || rawInfo.Length < 1024)
                 {
-                    PSTCompress.loggers.CLogger.GetObject().WriteLog("Annex-B output too small — treating as failed recovery.", 66);
+                    PSTCompress.loggers.CLogger.GetObject().WriteLog("Annex-B output too small — treating as failed recovery.");
                     TryDelete(rawAnnexBPath);
                     return null;
                 }
 
-                PSTCompress.loggers.CLogger.GetObject().WriteLog($"Extracted raw Annex-B stream size: {rawInfo.Length} bytes", 71);
+                PSTCompress.loggers.CLogger.GetObject().WriteLog($"Extracted raw Annex-B stream size: {rawInfo.Length} bytes");
 
                  progress?.Report(50);
 
@@ -124,7 +124,7 @@ namespace PSTCompress.Services
                     {
                         TryDelete(recoveredOutput);
                         finalOutput = muxedOutput;
-                        PSTCompress.loggers.CLogger.GetObject().WriteLog("Successfully muxed audio and video together.", 99);
+                        PSTCompress.loggers.CLogger.GetObject().WriteLog("Successfully muxed audio and video together.");
                     }
                     else
                     {
@@ -137,11 +137,11 @@ namespace PSTCompress.Services
 
             
                 double recoveredDuration = await GetOutputDurationAsync(finalOutput, cancellationToken);
-                PSTCompress.loggers.CLogger.GetObject().WriteLog($"Recovered output duration: {recoveredDuration:F2}s", 106);
+                PSTCompress.loggers.CLogger.GetObject().WriteLog($"Recovered output duration: {recoveredDuration:F2}s");
 
                 if (recoveredDuration < MinAcceptableDurationSeconds)
                 {
-                    PSTCompress.loggers.CLogger.GetObject().WriteLog("Recovered duration too short to be useful — rejecting.", 110);
+                    PSTCompress.loggers.CLogger.GetObject().WriteLog("Recovered duration too short to be useful — rejecting.");
                     TryDelete(finalOutput);
                     return null;
                 }
@@ -157,7 +157,7 @@ namespace PSTCompress.Services
             }
             catch (Exception ex)
             {
-                PSTCompress.loggers.CLogger.GetObject().WriteLog($"RAW recovery exception: {ex}", 125);
+                PSTCompress.loggers.CLogger.GetObject().WriteLog($"RAW recovery exception: {ex}");
                 TryDelete(rawAnnexBPath);
                 TryDelete(recoveredOutput);
                 return null;
@@ -235,7 +235,7 @@ namespace PSTCompress.Services
                 string? error = await process.StandardError.ReadToEndAsync();
                 await process.WaitForExitAsync(token);
 
-                if (!string.IsNullOrWhiteSpace(error)) PSTCompress.loggers.CLogger.GetObject().WriteLog( error, 194);
+                if (!string.IsNullOrWhiteSpace(error)) PSTCompress.loggers.CLogger.GetObject().WriteLog(error);
 
                 if (File.Exists(outputPath))
                 {
@@ -246,7 +246,7 @@ namespace PSTCompress.Services
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
-                PSTCompress.loggers.CLogger.GetObject().WriteLog("BSF Extraction Exception: " + ex.Message, 205);
+                PSTCompress.loggers.CLogger.GetObject().WriteLog("BSF Extraction Exception: " + ex.Message);
             }
             return 0;
         }
@@ -493,8 +493,8 @@ namespace PSTCompress.Services
                 string? error = await process.StandardError.ReadToEndAsync();
                 await process.WaitForExitAsync(token);
 
-                PSTCompress.loggers.CLogger.GetObject().WriteLog($"RawNalRecovery ffmpeg decode exit: {process.ExitCode}", 243);
-                if (!string.IsNullOrWhiteSpace(error)) PSTCompress.loggers.CLogger.GetObject().WriteLog( error, 245);
+                PSTCompress.loggers.CLogger.GetObject().WriteLog($"RawNalRecovery ffmpeg decode exit: {process.ExitCode}");
+                if (!string.IsNullOrWhiteSpace(error)) PSTCompress.loggers.CLogger.GetObject().WriteLog(error);
 
                 // The exit code is only logged. Success means an output file larger than 10 KB
                 // exists.

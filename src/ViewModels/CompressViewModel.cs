@@ -237,7 +237,7 @@ namespace PSTCompress.ViewModels
             catch (Exception ex)
             {
                 CLogger _oLogger = CLogger.GetObject();
-                _oLogger.WriteLog(ex.Message, 232, "GetTotalSelectedItems");
+                _oLogger.WriteLog(ex.Message);
                 return 0;
             }
         }
@@ -435,7 +435,7 @@ namespace PSTCompress.ViewModels
                             gridRow.Status = "Failed";
                         });
 
-                        CLogger.GetObject().WriteLog(ex.Message, 477, "ProcessCompressAsync");
+                        CLogger.GetObject().WriteLog(ex.Message);
                     }
                 }
 
@@ -496,7 +496,7 @@ namespace PSTCompress.ViewModels
                     IsProcessing = false;
                     IsCompleted = true;
                 });
-                CLogger.GetObject().WriteLog(ex.Message, 539, "ProcessCompressAsync");
+                CLogger.GetObject().WriteLog(ex.Message);
                 System.Windows.MessageBox.Show(ex.Message, "Compress Error", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
@@ -655,7 +655,7 @@ namespace PSTCompress.ViewModels
                         {
                             gridRow.FailCount++;
                         });
-                        CLogger.GetObject().WriteLog(ex.Message, 782, "ProcessFolderItems");
+                        CLogger.GetObject().WriteLog(ex.Message);
                     }
                 }
             }
@@ -670,7 +670,7 @@ namespace PSTCompress.ViewModels
                 {
                     gridRow.FailCount++;
                 });
-                CLogger.GetObject().WriteLog(ex.Message, 792, "ProcessFolderItems");
+                CLogger.GetObject().WriteLog(ex.Message);
             }
         }
 
@@ -699,9 +699,7 @@ namespace PSTCompress.ViewModels
                 if (bytes == null || bytes.Length == 0)
                 {
                     CLogger.GetObject().WriteLog(
-                        "Attachment skipped because BinaryData is null/empty | Subject=" + msg.Subject + " | Attachment=" + safeName,
-                        826,
-                        "SaveAttachments");
+                        "Attachment skipped because BinaryData is null/empty | Subject=" + msg.Subject + " | Attachment=" + safeName);
                     continue;
                 }
 
@@ -739,9 +737,7 @@ namespace PSTCompress.ViewModels
                 if (originalBytes == null || originalBytes.Length == 0)
                 {
                     CLogger.GetObject().WriteLog(
-                        "Attachment skipped from compression because BinaryData is null/empty | Subject=" + msg.Subject + " | Attachment=" + safeFileName,
-                        865,
-                        "CompressAttachmentsInsideMessage");
+                        "Attachment skipped from compression because BinaryData is null/empty | Subject=" + msg.Subject + " | Attachment=" + safeFileName);
                     continue;
                 }
 
@@ -1189,7 +1185,7 @@ namespace PSTCompress.ViewModels
 
                 targetFolder.ChangeContainerClass(containerClass);
             }
-            catch (Exception ex) { CLogger _oLogger = CLogger.GetObject(); _oLogger.WriteLog(ex.Message, 1350, "ApplyFolderContainerClass"); }
+            catch (Exception ex) { CLogger _oLogger = CLogger.GetObject(); _oLogger.WriteLog(ex.Message); }
         }
         private void RemoveOnlyMatchedAttachments(MapiMessage msg)
         {

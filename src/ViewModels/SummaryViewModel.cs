@@ -61,7 +61,7 @@ namespace PSTCompress.ViewModels
             catch (Exception ex)
             {
                 CLogger objCLogger = CLogger.GetObject();
-                objCLogger.WriteLog(ex.Message, 77, "CountItems");
+                objCLogger.WriteLog(ex.Message);
                 return 0;
             }
         }
