@@ -236,8 +236,7 @@ namespace PSTCompress.ViewModels
             }
             catch (Exception ex)
             {
-                CLogger _oLogger = CLogger.GetObject();
-                _oLogger.WriteLog(ex.Message);
+                CLogger.GetObject().WriteLog(ex.Message);
                 return 0;
             }
         }
@@ -1185,7 +1184,7 @@ namespace PSTCompress.ViewModels
 
                 targetFolder.ChangeContainerClass(containerClass);
             }
-            catch (Exception ex) { CLogger _oLogger = CLogger.GetObject(); _oLogger.WriteLog(ex.Message); }
+            catch (Exception ex) { CLogger.GetObject().WriteLog(ex.Message); }
         }
         private void RemoveOnlyMatchedAttachments(MapiMessage msg)
         {

@@ -60,8 +60,7 @@ namespace PSTCompress.ViewModels
             }
             catch (Exception ex)
             {
-                CLogger objCLogger = CLogger.GetObject();
-                objCLogger.WriteLog(ex.Message);
+                CLogger.GetObject().WriteLog(ex.Message);
                 return 0;
             }
         }

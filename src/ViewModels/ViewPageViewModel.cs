@@ -412,8 +412,7 @@ namespace PSTCompress.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    CLogger logger = CLogger.GetObject();
-                    logger.WriteLog(ex.Message);
+                    CLogger.GetObject().WriteLog(ex.Message);
                 }
             });
             // The tree is built first. It already adds every existing video file to VideoFiles
@@ -570,8 +569,7 @@ namespace PSTCompress.ViewModels
             }
             catch (Exception ex)
             {
-                CLogger logger = CLogger.GetObject();
-                logger.WriteLog(ex.Message);
+                CLogger.GetObject().WriteLog(ex.Message);
             }
         }
         private void AddPstFolderNodes(SourceNode parent, FolderInfo folder, string folderPath)
@@ -616,8 +614,7 @@ namespace PSTCompress.ViewModels
             }
             catch (Exception oEx)
             {
-                CLogger logger = CLogger.GetObject();
-                logger.WriteLog(oEx.Message);
+                CLogger.GetObject().WriteLog(oEx.Message);
                 return "/Assets/root.png";
             }
         }
@@ -634,8 +631,7 @@ namespace PSTCompress.ViewModels
             }
             catch (Exception oEx)
             {
-                CLogger logger = CLogger.GetObject();
-                logger.WriteLog(oEx.Message);
+                CLogger.GetObject().WriteLog(oEx.Message);
                 return false;
             }
         }
@@ -655,9 +651,7 @@ namespace PSTCompress.ViewModels
             }
             catch (Exception e)
             {
-                CLogger logger = CLogger.GetObject();
-
-                logger.WriteLog("Unable to read count: " + e.Message);
+                CLogger.GetObject().WriteLog("Unable to read count: " + e.Message);
             }
 
             foreach (var subFolder in GetSafeSubFolders(folder))
@@ -700,8 +694,7 @@ namespace PSTCompress.ViewModels
             }
             catch (Exception oEx)
             {
-                CLogger logger = CLogger.GetObject();
-                logger.WriteLog(oEx.Message);
+                CLogger.GetObject().WriteLog(oEx.Message);
             }
         }
         #endregion
