@@ -33,8 +33,8 @@ namespace PSTCompress
             MinHeight = Math.Min(640, workArea.Height);
             MinWidth = Math.Min(1050, workArea.Width);
 
-            Title = CToolDetails.ToolTile;
-            Title = CToolDetails.ToolTile;
+            Title = CToolDetails.ToolTitle;
+            Title = CToolDetails.ToolTitle;
 
             // Reuses the shared view model when one exists; later code calls
             // MainViewModel.Instance directly, so it must not be null by then.
@@ -81,7 +81,7 @@ namespace PSTCompress
             // A failure while showing the prompt is ignored and lets the window close.
             try
             {
-                MessageBoxResult result = MessageBox.Show("Are you sure you want to exit from the application?", CToolDetails.ToolTile, MessageBoxButton.YesNo, MessageBoxImage.Information);
+                MessageBoxResult result = MessageBox.Show("Are you sure you want to exit from the application?", CToolDetails.ToolTitle, MessageBoxButton.YesNo, MessageBoxImage.Information);
                 if (result == MessageBoxResult.No)
                 {
                     e.Cancel = true; //cancel the window closing event

@@ -5,7 +5,7 @@ namespace PSTCompress.ToolDetails
     /// </summary>
     public class CToolDetails
     {
-        public static string ToolTile { get; } = "DalvoTix";
+        public static string ToolTitle { get; } = "DalvoTix";
 
         public CToolDetails()
         {

@@ -320,7 +320,7 @@ namespace PSTCompress.ViewModels
                 if (selected.Count == 0)
                 {
                     MessageBox.Show("Please select at least one video file.",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                 }

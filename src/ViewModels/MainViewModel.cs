@@ -87,7 +87,7 @@ namespace PSTCompress.ViewModels
                 var result = MessageBox.Show(
                     Application.Current.MainWindow,
                     "Analysis is currently in progress. If you go back, the process will stop. Do you want to stop?",
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Warning);
 

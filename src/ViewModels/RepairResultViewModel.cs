@@ -60,7 +60,7 @@ namespace PSTCompress.ViewModels
             {
                 var result = MessageBox.Show(
                     "Are you sure you want to stop the repair?",
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question);
 
@@ -77,7 +77,7 @@ namespace PSTCompress.ViewModels
             {
                 var result = MessageBox.Show(
                     "Do you want to close the application?",
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question);
 
@@ -93,7 +93,7 @@ namespace PSTCompress.ViewModels
         {
             var result = MessageBox.Show(
                 "Do you want to go to the home page?",
-                CToolDetails.ToolTile,
+                CToolDetails.ToolTitle,
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question);
 

@@ -1073,7 +1073,7 @@ namespace PSTCompress.ViewModels
 
                     MessageBox.Show(
                         message,
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         failedCount == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);
                     resultViewModel.SwitchToCloseMode();
@@ -1741,7 +1741,7 @@ namespace PSTCompress.ViewModels
             {
                 if (VideoFiles.Count == 0)
                 {
-                    MessageBox.Show(Application.Current.MainWindow, "No video files selected.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(Application.Current.MainWindow, "No video files selected.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
 
                     return;
                 }
@@ -1753,7 +1753,7 @@ namespace PSTCompress.ViewModels
 
                 // The notice is shown before any selection check, so it appears even when nothing
                 // is selected.
-                var noticeResult = MessageBox.Show(Application.Current.MainWindow, noticeMessage, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                var noticeResult = MessageBox.Show(Application.Current.MainWindow, noticeMessage, CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                 if (noticeResult != MessageBoxResult.OK)
                     return;
 
@@ -1765,7 +1765,7 @@ namespace PSTCompress.ViewModels
 
                 if (checkedPaths.Count == 0)
                 {
-                    MessageBox.Show(Application.Current.MainWindow, "Please select at least one file for repair.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(Application.Current.MainWindow, "Please select at least one file for repair.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
@@ -1780,7 +1780,7 @@ namespace PSTCompress.ViewModels
 
                 if (repairQueue.Count == 0)
                 {
-                    MessageBox.Show(Application.Current.MainWindow, "No valid video files were selected for repair.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(Application.Current.MainWindow, "No valid video files were selected for repair.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
@@ -1794,7 +1794,7 @@ namespace PSTCompress.ViewModels
 
                     if (missingReferences.Count > 0)
                     {
-                        MessageBox.Show(Application.Current.MainWindow, "Reference Video Repair is selected.\n\nA healthy reference video is required to repair the selected file(s).\n\nPlease add a healthy reference video and try again.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                        MessageBox.Show(Application.Current.MainWindow, "Reference Video Repair is selected.\n\nA healthy reference video is required to repair the selected file(s).\n\nPlease add a healthy reference video and try again.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                         return;
                     }
                 }
@@ -1843,7 +1843,7 @@ namespace PSTCompress.ViewModels
                                     $"ItemId='{itemId}', " +
                                     $"Message='{limitMessage}'");
 
-                                MessageBox.Show(Application.Current.MainWindow, limitMessage, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                                MessageBox.Show(Application.Current.MainWindow, limitMessage, CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                                 return;
                             }
 
@@ -1896,7 +1896,7 @@ namespace PSTCompress.ViewModels
 
                 if (needsReferenceWarning)
                 {
-                    var continueResult = MessageBox.Show(Application.Current.MainWindow, "Some selected files are severely corrupted.\n\nA healthy reference video is recommended for the best recovery. Without it, recovery may be incomplete.\n\nDo you want to continue?", CToolDetails.ToolTile, MessageBoxButton.YesNo, MessageBoxImage.Information);
+                    var continueResult = MessageBox.Show(Application.Current.MainWindow, "Some selected files are severely corrupted.\n\nA healthy reference video is recommended for the best recovery. Without it, recovery may be incomplete.\n\nDo you want to continue?", CToolDetails.ToolTitle, MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (continueResult != MessageBoxResult.Yes)
                     {
                         CLogger.GetObject().WriteLog("Repair canceled by user to attach missing reference files.");
@@ -2290,7 +2290,7 @@ namespace PSTCompress.ViewModels
                     MessageBox.Show(
                         Application.Current.MainWindow,
                         message,
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         failedCount == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);
 

@@ -11,7 +11,7 @@ namespace PSTCompress.Views
         public aboutus()
         {
             InitializeComponent();
-            Title = CToolDetails.ToolTile;
+            Title = CToolDetails.ToolTitle;
             ToolName.Text = CToolDetails.ToolName + " " + "v" + CToolDetails.ToolVersion;
             Copyright.Text = CToolDetails.Copyright;
             // Throws UriFormatException if HomeLink is not an absolute URI, which stops the window

@@ -49,7 +49,7 @@ namespace PSTCompress.Views
 
                     if (string.IsNullOrEmpty(licenseKey))
                     {
-                        MessageBox.Show("Please enter a valid license key.", PSTCompress.ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        MessageBox.Show("Please enter a valid license key.", PSTCompress.ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return; // Stay open
                     }
 
@@ -62,7 +62,7 @@ namespace PSTCompress.Views
 
                     if (result == false)
                     {
-                        MessageBox.Show("Please enter a valid license key.", PSTCompress.ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        MessageBox.Show("Please enter a valid license key.", PSTCompress.ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
                         // Stay open so user can retry
                     }
                     else
@@ -70,7 +70,7 @@ namespace PSTCompress.Views
                         // Declining the restart leaves the app running and this window open.
                         var response = MessageBox.Show(
                             "License activated successfully.\n\nDo you want to restart the application now?",
-                            PSTCompress.ToolDetails.CToolDetails.ToolTile,
+                            PSTCompress.ToolDetails.CToolDetails.ToolTitle,
                             MessageBoxButton.YesNo,
                             MessageBoxImage.Information);
 
@@ -106,7 +106,7 @@ namespace PSTCompress.Views
                     string filePath = LicenseFilePathTextBox.Text.Trim();
                     if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath))
                     {
-                        MessageBox.Show("Please enter a valid path.", PSTCompress.ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        MessageBox.Show("Please enter a valid path.", PSTCompress.ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return; // Stay open
                     }
 
@@ -116,7 +116,7 @@ namespace PSTCompress.Views
                     bool result = licenseManager.ActivateLicense(filePath, out failedReason);
                     if (!result)
                     {
-                        MessageBox.Show("Please enter a valid path.", PSTCompress.ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        MessageBox.Show("Please enter a valid path.", PSTCompress.ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
                         // Stay open so user can retry
                     }
                     else
@@ -124,7 +124,7 @@ namespace PSTCompress.Views
                       
                         var response = MessageBox.Show(
                             "License activated successfully.\n\nDo you want to restart the application now?",
-                            PSTCompress.ToolDetails.CToolDetails.ToolTile,
+                            PSTCompress.ToolDetails.CToolDetails.ToolTitle,
                             MessageBoxButton.YesNo,
                             MessageBoxImage.Information);
 
