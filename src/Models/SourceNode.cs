@@ -15,16 +15,16 @@ namespace PSTCompress.Models
         /// </summary>
         public Action<SourceNode, bool> SelectionChanged { get; set; }
         // Bound in XAML as "IsSelected"
-        private bool _isSelectedfile = true;
+        private bool _isSelected = true;
         public string FolderPath { get; set; } = string.Empty;
         public bool IsSelected
         {
-            get => _isSelectedfile;
+            get => _isSelected;
             set
             {
                 // The equality check stops the recursion: a child already holding the value raises
                 // nothing and does not descend further.
-                if (SetProperty(ref _isSelectedfile, value))
+                if (SetProperty(ref _isSelected, value))
                 {
                     SelectionChanged?.Invoke(this, value);
                     // Each child fires its own SelectionChanged, so a handler sees one call per

@@ -57,8 +57,8 @@ namespace PSTCompress.loggers
                 {
                     // string.Join uses m_FileName as the separator here, giving timestamp + prefix
                     // + ".txt", e.g. "20240101_120000Pprt1234.txt".
-                    string FileNameWitExtAndWithOutDir = string.Join(m_FileName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
-                    CurrentFilePath = GetLogFilePath(FileNameWitExtAndWithOutDir);
+                    string FileNameWithExtAndWithoutDir = string.Join(m_FileName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
+                    CurrentFilePath = GetLogFilePath(FileNameWithExtAndWithoutDir);
                 }
 
                 // FileInfo is taken before the create, so for a new file Length is read on first
@@ -71,8 +71,8 @@ namespace PSTCompress.loggers
                 // reuse the same file.
                 if (fileInfo.Length > m_MaxFileSize)
                 {
-                    string FileNameWitExtAndWithOutDir = string.Join(m_FileName,DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
-                    CurrentFilePath = GetLogFilePath(FileNameWitExtAndWithOutDir);
+                    string FileNameWithExtAndWithoutDir = string.Join(m_FileName,DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
+                    CurrentFilePath = GetLogFilePath(FileNameWithExtAndWithoutDir);
                 }
 
                 File.AppendAllText(CurrentFilePath, Environment.NewLine + MsgHeader);
