@@ -166,7 +166,7 @@ namespace PSTCompress.Services
             // name must not contain a double quote.
             conversion.AddParameter($"-i \"{inputFile}\"");
 
-            conversion.AddParameter($"{codec}");
+            conversion.AddParameter(codec);
 
             if (demoMode)
             {
