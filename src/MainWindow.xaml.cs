@@ -34,7 +34,6 @@ namespace PSTCompress
             MinWidth = Math.Min(1050, workArea.Width);
 
             Title = CToolDetails.ToolTitle;
-            Title = CToolDetails.ToolTitle;
 
             // Reuses the shared view model when one exists; later code calls
             // MainViewModel.Instance directly, so it must not be null by then.

@@ -231,7 +231,7 @@ namespace PSTCompress.ViewModels
             try
             {
                 int total = 0;
-                foreach (var node in _nodes) { total += CountItems(node); };
+                foreach (var node in _nodes) { total += CountItems(node); }
                 return total;
             }
             catch (Exception ex)

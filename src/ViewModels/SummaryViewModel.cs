@@ -92,7 +92,7 @@ namespace PSTCompress.ViewModels
             // ShowDialog returns null or false when the dialog is dismissed, and then nothing is
             // added. A start date equal to the end date is accepted; only a start strictly after
             // the end is refused, with a warning and no entry.
-            if (result.HasValue && result.Value == true)
+            if (result == true)
             {
                 // Manual check
                 if (dialog.StartDate > dialog.EndDate)
@@ -258,7 +258,6 @@ namespace PSTCompress.ViewModels
             _selectedFiles = selectedFiles;
             _nodes = nodes;
             _destinationPath = destinationPath;
-            _selectedDateRange = SelectedDateRange;
             _isRemoveAttachments = isRemoveAttachments;
             _isRemoveAndSaveAttachments = isRemoveAndSaveAttachments;
             _isCompressAttachments = isCompressAttachments;

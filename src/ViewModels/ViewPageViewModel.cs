@@ -1402,7 +1402,7 @@ namespace PSTCompress.ViewModels
                 var root = probeResult.Json.RootElement;
 
                 bool hasFormat = root.TryGetProperty("format", out JsonElement format);
-                bool hasStreams = probeResult.Json.RootElement.TryGetProperty("streams", out root);
+                bool hasStreams = root.TryGetProperty("streams", out _);
                 bool hasMajorStderrIssue = MajorErrorKeywords.Any(k => stderr.Contains(k));
 
                 int decodeErrors = 0;

@@ -38,7 +38,7 @@ namespace PSTCompress.Views
         /// </summary>
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
-            Window window = Application.Current.MainWindow as Window;
+            Window window = Application.Current.MainWindow;
             if (window != null)
             {
                 window.Close();

@@ -16,7 +16,7 @@ namespace PSTCompress.Views
             Copyright.Text = CToolDetails.Copyright;
             // Throws UriFormatException if HomeLink is not an absolute URI, which stops the window
             // opening.
-            Uri uri = new Uri(CToolDetails.HomeLink.ToString());
+            Uri uri = new Uri(CToolDetails.HomeLink);
             SalesLink.Text = CToolDetails.SalesLink;
             SupportLink.Text = CToolDetails.SupportLink;
             websiteLink.NavigateUri = uri;
