@@ -571,7 +571,7 @@ namespace PSTCompress.ViewModels
                 {
                     try
                     {
-                        // ✅ COMPRESS LIMITED TO 20 ITEMS PER FOLDER FOR TRIAL VERSION
+                        // The trial version compresses at most 20 items per folder
                         if (eToolLicenceStatus == ToolVersion.TRIAL_VERSION && compressedItemCount >= 20)
                         {
                             break;
@@ -732,7 +732,7 @@ namespace PSTCompress.ViewModels
 
                 byte[] originalBytes = att.BinaryData;
 
-                // 🔥 Skip invalid attachments
+                // Skip invalid attachments
                 if (originalBytes == null || originalBytes.Length == 0)
                 {
                     CLogger.GetObject().WriteLog(

@@ -109,7 +109,7 @@ namespace PSTCompress.ViewModels
                                 : FileKind.Video
                                 };
 
-                                // ✅ ONLY PST VALIDATION
+                                // Only PST files are validated
                                 if (ext == ".pst")
                                 {
                                     // A file the library cannot open is reported and left out of
@@ -126,7 +126,7 @@ namespace PSTCompress.ViewModels
                                         continue;
                                     }
 
-                                    // ✅ PST Password
+                                    // PST password
                                     using (var pst =
                                             PersonalStorage.FromFile(fileName))
                                     {

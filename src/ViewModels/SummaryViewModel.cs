@@ -26,7 +26,7 @@ namespace PSTCompress.ViewModels
 
         private void OpenSpecifyCategoryWindow(object obj)
         {
-            // 🔹 Create and show CategoryFieldWindow (your pop-up window)
+            // Shows CategoryFieldWindow as a pop-up
             var window = new CategoryFieldWindow
             {
                 DataContext = _fieldCategoryViewModel
@@ -185,7 +185,7 @@ namespace PSTCompress.ViewModels
             set => SetProperty(ref _isJournalChecked, value);
         }
 
-        // new file size filter properties
+        // File size filter properties
 
         private bool _isFileSizeChecked;
         public bool IsFileSizeChecked
@@ -207,7 +207,7 @@ namespace PSTCompress.ViewModels
             set => SetProperty(ref _fileSizeUnit, value);
         }
 
-        // new file type properties
+        // File type filter properties
 
 
         private bool _isFileTypeChecked;
