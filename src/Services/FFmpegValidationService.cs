@@ -72,57 +72,50 @@ public class FFmpegValidationService
             CreateNoWindow = true
         };
 
-        try
+        // Failures reach the caller, which marks that file Major Corrupt (a cancellation stops
+        // it instead); zero errors would look the same as a clean file.
+        using var process = Process.Start(psi);
+        if (process == null)
+            return new FFmpegDecodeResult { ErrorCount = 0, Errors = "" };
+
+        using var registration = cancellationToken.Register(() =>
         {
-            using var process = Process.Start(psi);
-            if (process == null)
-                return new FFmpegDecodeResult { ErrorCount = 0, Errors = "" };
+            // Killing the process closes its pipes, so the pending reads below finish instead
+            // of hanging.
+            try { if (!process.HasExited) process.Kill(entireProcessTree: true); } catch { }
+        });
 
-            using var registration = cancellationToken.Register(() =>
-            {
-                // Killing the process closes its pipes, so the pending reads below finish instead
-                // of hanging.
-                try { if (!process.HasExited) process.Kill(entireProcessTree: true); } catch { }
-            });
+        var stdoutTask = process.StandardOutput.ReadToEndAsync();
+        // Both streams are read at the same time so that a full pipe buffer cannot block
+        // ffmpeg.
+        var stderrTask = process.StandardError.ReadToEndAsync();
+        await Task.WhenAll(stdoutTask, stderrTask, process.WaitForExitAsync(cancellationToken));
 
-            var stdoutTask = process.StandardOutput.ReadToEndAsync();
-            // Both streams are read at the same time so that a full pipe buffer cannot block
-            // ffmpeg.
-            var stderrTask = process.StandardError.ReadToEndAsync();
-            await Task.WhenAll(stdoutTask, stderrTask, process.WaitForExitAsync(cancellationToken));
+        string stderr = stderrTask.Result;
+        string[] patterns = {
+        "error while decoding",
+        "corrupt",
+        "invalid",
+        "missing picture",
+        "concealing",
+        "decode_slice_header",
+        "reference picture",
+        "Invalid NAL",
+        "Application provided invalid"
+    };
 
-            string stderr = stderrTask.Result;
-            string[] patterns = {
-            "error while decoding",
-            "corrupt",
-            "invalid",
-            "missing picture",
-            "concealing",
-            "decode_slice_header",
-            "reference picture",
-            "Invalid NAL",
-            "Application provided invalid"
-        };
-
-            // Phrases overlap, so a single line such as "Invalid NAL" matches both "invalid" and
-            // "Invalid NAL" and is counted twice.
-            int count = 0;
-            foreach (var p in patterns)
-            {
-                count += System.Text.RegularExpressions.Regex.Matches(
-                    stderr,
-                    System.Text.RegularExpressions.Regex.Escape(p),
-                    RegexOptions.IgnoreCase
-                ).Count;
-            }
-
-            return new FFmpegDecodeResult { ErrorCount = count, Errors = stderr };
-        }
-        catch (OperationCanceledException)
+        // Phrases overlap, so a single line such as "Invalid NAL" matches both "invalid" and
+        // "Invalid NAL" and is counted twice.
+        int count = 0;
+        foreach (var p in patterns)
         {
-            // Any other failure reaches the caller too, which marks that file Major Corrupt; zero
-            // errors would look the same as a clean file.
-            throw;
+            count += System.Text.RegularExpressions.Regex.Matches(
+                stderr,
+                System.Text.RegularExpressions.Regex.Escape(p),
+                RegexOptions.IgnoreCase
+            ).Count;
         }
+
+        return new FFmpegDecodeResult { ErrorCount = count, Errors = stderr };
     }
 }
