@@ -685,6 +685,8 @@ namespace PSTCompress.ViewModels
             string emailFolder = System.IO.Path.Combine(rootFolder, MakeSafeFileName(subject));
             System.IO.Directory.CreateDirectory(emailFolder);
 
+            // Messages with the same subject share a folder, so a name saved there before gets a
+            // numbered neighbour instead of being replaced.
             for (int i = 0; i < msg.Attachments.Count; i++)
             {
                 var att = msg.Attachments[i];
@@ -704,7 +706,7 @@ namespace PSTCompress.ViewModels
 
                 if (compress)
                 {
-                    string zipPath = GetUniqueFilePath(System.IO.Path.Combine(
+                    string zipPath = ViewPageViewModel.GetUniqueOutputPath(System.IO.Path.Combine(
                         emailFolder,
                         System.IO.Path.GetFileNameWithoutExtension(safeName) + ".zip"));
 
@@ -712,7 +714,7 @@ namespace PSTCompress.ViewModels
                 }
                 else
                 {
-                    string outputFilePath = GetUniqueFilePath(System.IO.Path.Combine(emailFolder, safeName));
+                    string outputFilePath = ViewPageViewModel.GetUniqueOutputPath(System.IO.Path.Combine(emailFolder, safeName));
                     System.IO.File.WriteAllBytes(outputFilePath, bytes);
                 }
             }
@@ -823,19 +825,6 @@ namespace PSTCompress.ViewModels
             }
 
             return name;
-        }
-        private string GetUniqueFilePath(string path)
-        {
-            // Messages with the same subject share a folder, so a file saved before under the same
-            // name gets a numbered neighbour instead of being replaced.
-            string uniquePath = path;
-            for (int n = 2; System.IO.File.Exists(uniquePath); n++)
-            {
-                uniquePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path),
-                    $"{System.IO.Path.GetFileNameWithoutExtension(path)} ({n}){System.IO.Path.GetExtension(path)}");
-            }
-
-            return uniquePath;
         }
         private bool ShouldEmptyFolder(string relativePath)
         {

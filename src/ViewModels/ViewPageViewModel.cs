@@ -863,7 +863,7 @@ namespace PSTCompress.ViewModels
         /// Appends " (n)" starting from 1 until a free name is found, for example "clip.mp4"
         /// becomes "clip (1).mp4" and then "clip (2).mp4". An existing file is never overwritten.
         /// </summary>
-        private string GetUniqueOutputPath(string outputPath)
+        internal static string GetUniqueOutputPath(string outputPath)
         {
             if (!File.Exists(outputPath))
                 return outputPath;
